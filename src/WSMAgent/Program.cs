@@ -61,10 +61,10 @@ class Program
     private static HttpClient httpClient = new() { Timeout = TimeSpan.FromSeconds(10) };
 
     /// <summary>
-    /// async void: ProcessExit does not wait for this method, so the posts after the first await
-    /// may not finish before the process ends.
+    /// Neither event waits for an async handler, so this one blocks on each post until it has
+    /// finished, and the posts and log lines are done before the process ends.
     /// </summary>
-    private static async void OnExit(object sender, EventArgs e)
+    private static void OnExit(object sender, EventArgs e)
     {
         // Log exit to server
         Console.WriteLine("Application is closing, sending activity...");
@@ -80,9 +80,9 @@ class Program
                 // On exit the idle minutes from the last one-minute poll are reported as the idle
                 // span, so the figure can trail the real idle time by up to a minute.
                 storeIdleTimeBeforeActivity = storeIdleTime;
-                await LogActivityAsync("Activity Resumed after " + storeIdleTimeBeforeActivity + " minutes");
+                LogActivityAsync("Activity Resumed after " + storeIdleTimeBeforeActivity + " minutes").Wait();
             }
-            await LogActivityAsync("User Logoff");
+            LogActivityAsync("User Logoff").Wait();
             WriteToFile($"{DateTime.Now} - Service stopped");
             WriteToFile($"{DateTime.Now} - User logged off");
         }
@@ -324,6 +324,7 @@ class Program
     private struct SysinfoStr
     {
         public long uptime;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)] public ulong[] loads;
         public ulong totalram;
         public ulong freeram;
         public ulong sharedram;
@@ -336,7 +337,7 @@ class Program
         public uint mem_unit;
     }
 
-    [DllImport("libc.so.6")]
+    [DllImport("libc.so.6", EntryPoint = "sysinfo")]
     private static extern int Sysinfo(ref SysinfoStr info);
 
     static int GetIdleTimeInMinutes()
