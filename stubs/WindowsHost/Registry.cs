@@ -41,11 +41,11 @@ namespace Microsoft.Win32
                 }
                 else if (inKey && line.StartsWith('"'))
                 {
-                    var name = Quoted(line, 0, out var end);
+                    var name = Quoted(line, out var end);
                     var data = line[end..].TrimStart().TrimStart('=').TrimStart();
                     if (data.StartsWith('"'))
                     {
-                        values[name] = Quoted(data, 0, out _);
+                        values[name] = Quoted(data, out _);
                     }
                     else if (data.StartsWith("dword:", StringComparison.OrdinalIgnoreCase))
                     {
@@ -57,13 +57,13 @@ namespace Microsoft.Win32
         }
 
         /// <summary>
-        /// The quoted string that starts at text[start], with its \\ and \" escapes undone; end is
-        /// the index after its closing quote.
+        /// The quoted string that text starts with, with its \\ and \" escapes undone; end is the
+        /// index after its closing quote.
         /// </summary>
-        private static string Quoted(string text, int start, out int end)
+        private static string Quoted(string text, out int end)
         {
             var result = new StringBuilder();
-            var i = start + 1;
+            var i = 1;
             for (; i < text.Length && text[i] != '"'; i++)
             {
                 if (text[i] == '\\' && i + 1 < text.Length) i++;
