@@ -235,7 +235,8 @@ class Program
     }
 
     private static string GetOsVersion() {
-        var osName = (string)Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows NT\\CurrentVersion").GetValue("productName");
+        using var key = Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows NT\\CurrentVersion");
+        var osName = (string)key.GetValue("productName");
         // Server 2016, 2019 and 2022 and Windows 10 all report "10"; any other product name,
         // Windows 11 included, reports "7".
         if (osName.Contains("2022"))
@@ -299,7 +300,7 @@ class Program
 
     static async Task<int> GetProcessorInUse()
     {
-        PerformanceCounter total_cpu = new PerformanceCounter("Processor", "% Processor Time", "_Total");
+        using PerformanceCounter total_cpu = new PerformanceCounter("Processor", "% Processor Time", "_Total");
         float tcpu = total_cpu.NextValue();
 
         for (int i = 0; i < 10; i++) // replace 10 with whatever times you want to repeat for more accurate results.
@@ -403,9 +404,9 @@ class Program
             if (service.Status == ServiceControllerStatus.Running)
             {
                 service.Stop();
-                // Stop() does not wait for the service to finish stopping; the fixed five-second
-                // wait is what gives it time before Start().
-                await Task.Delay(5000); // Adjust delay if required
+                // Stop() does not wait for the service to finish stopping, so Start() waits until it
+                // has stopped; one that takes over 30 seconds is logged as a failed restart.
+                await Task.Run(() => service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30)));
                 service.Start();
                 WriteToFile($"{DateTime.Now} - {serviceName} restarted successfully");
             }

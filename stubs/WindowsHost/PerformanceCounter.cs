@@ -3,7 +3,7 @@
 // one counter the agent reads: Processor / % Processor Time / _Total, computed from /proc/stat.
 namespace System.Diagnostics
 {
-    public class PerformanceCounter
+    public class PerformanceCounter : IDisposable
     {
         private long _lastBusy;
         private long _lastTotal;
@@ -27,5 +27,7 @@ namespace System.Diagnostics
             _lastTotal = total;
             return value;
         }
+
+        public void Dispose() { }
     }
 }

@@ -1,7 +1,8 @@
 // Stand-in for the Windows host: replaces the service control manager (System.ServiceProcess,
 // from the System.ServiceProcess.ServiceController package) on platforms other than Windows. A
 // service is installed when the registry stand-in has its key under
-// HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services; an installed service starts out running.
+// HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services; an installed service starts out running,
+// and once asked to stop it stays stop-pending for the key's StopMilliseconds dword (default 0).
 using Microsoft.Win32;
 
 namespace System.ServiceProcess
@@ -9,13 +10,20 @@ namespace System.ServiceProcess
     public enum ServiceControllerStatus
     {
         Stopped = 1,
+        StopPending = 3,
         Running = 4
+    }
+
+    public class TimeoutException : Exception
+    {
+        public TimeoutException(string message) : base(message) { }
     }
 
     public class ServiceController : IDisposable
     {
+        // When each service asked to stop in this process is, or was, stopped.
+        private static readonly Dictionary<string, DateTime> StoppedAt = new();
         private readonly string _serviceName;
-        private ServiceControllerStatus _status = ServiceControllerStatus.Running;
 
         public ServiceController(string name) { _serviceName = name; }
 
@@ -25,13 +33,35 @@ namespace System.ServiceProcess
             {
                 using var key = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\" + _serviceName);
                 if (key == null) throw new InvalidOperationException($"Service {_serviceName} is not installed on this machine.");
-                return _status;
+                lock (StoppedAt)
+                {
+                    if (!StoppedAt.TryGetValue(_serviceName, out var stoppedAt)) return ServiceControllerStatus.Running;
+                    return DateTime.UtcNow < stoppedAt ? ServiceControllerStatus.StopPending : ServiceControllerStatus.Stopped;
+                }
             }
         }
 
-        public void Stop() { _status = ServiceControllerStatus.Stopped; }
+        public void Stop()
+        {
+            using var key = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\" + _serviceName);
+            lock (StoppedAt) StoppedAt[_serviceName] = DateTime.UtcNow.AddMilliseconds((int)(key?.GetValue("StopMilliseconds") ?? 0));
+        }
 
-        public void Start() { _status = ServiceControllerStatus.Running; }
+        public void Start()
+        {
+            if (Status != ServiceControllerStatus.Stopped) throw new InvalidOperationException($"Cannot start service {_serviceName}: it is {Status}.");
+            lock (StoppedAt) StoppedAt.Remove(_serviceName);
+        }
+
+        public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
+        {
+            var deadline = DateTime.UtcNow + timeout;
+            while (Status != desiredStatus)
+            {
+                if (DateTime.UtcNow >= deadline) throw new TimeoutException("Time out has expired and the operation has not been completed.");
+                Thread.Sleep(250);
+            }
+        }
 
         public void Dispose() { }
     }

@@ -6,7 +6,8 @@ namespace WSMAgent.Tests;
 
 /// <summary>
 /// One run of the agent as a process, hidden, idle from the start and asked to restart the
-/// services, until it has restarted them and posted its stats.
+/// services, one of which takes six seconds to stop, until it has restarted them and posted its
+/// stats.
 /// </summary>
 public sealed class AgentRun : AgentHarness
 {
@@ -16,7 +17,7 @@ public sealed class AgentRun : AgentHarness
     {
         Registry($"\"Portal\"=\"{Url}\"\n\"Visible\"=\"false\"\n\"IdleMinutes\"=dword:00000000\n\"DisconnectOnIdle\"=\"true\"",
             "[HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion]\n\"ProductName\"=\"Windows Server 2019 Standard\"\n\n" +
-            "[HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Services\\PCoIPAgent]\n\"Start\"=dword:00000002");
+            "[HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Services\\PCoIPAgent]\n\"Start\"=dword:00000002\n\"StopMilliseconds\"=dword:00001770");
         var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "WSMAgent.dll")) { RedirectStandardError = true, RedirectStandardOutput = true };
         start.Environment.Remove("DISPLAY");
         using var agent = Process.Start(start);
