@@ -27,11 +27,13 @@ namespace System.ServiceProcess
 
         public ServiceController(string name) { _serviceName = name; }
 
+        private RegistryKey OpenKey() => Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\" + _serviceName);
+
         public ServiceControllerStatus Status
         {
             get
             {
-                using var key = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\" + _serviceName);
+                using var key = OpenKey();
                 if (key == null) throw new InvalidOperationException($"Service {_serviceName} is not installed on this machine.");
                 lock (StoppedAt)
                 {
@@ -43,13 +45,14 @@ namespace System.ServiceProcess
 
         public void Stop()
         {
-            using var key = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\" + _serviceName);
+            using var key = OpenKey();
             lock (StoppedAt) StoppedAt[_serviceName] = DateTime.UtcNow.AddMilliseconds((int)(key?.GetValue("StopMilliseconds") ?? 0));
         }
 
         public void Start()
         {
-            if (Status != ServiceControllerStatus.Stopped) throw new InvalidOperationException($"Cannot start service {_serviceName}: it is {Status}.");
+            var status = Status;
+            if (status != ServiceControllerStatus.Stopped) throw new InvalidOperationException($"Cannot start service {_serviceName}: it is {status}.");
             lock (StoppedAt) StoppedAt.Remove(_serviceName);
         }
 
