@@ -193,44 +193,27 @@ class Program
 
     private static async Task<WorkSpaceStat> GetWorkSpaceStats()
     {
-        string ComputeTypeName = Environment.MachineName;
-        string Username = Environment.UserDomainName + "\\" + Environment.UserName;
-        int ProcessorCount = Environment.ProcessorCount;
-        int ProcessorInUse = await GetProcessorInUse();
-
+        int processorInUse = await GetProcessorInUse();
         var memInfo = GetMemoryInfo();
-        long PhysicalMemory = (long)memInfo.PhysicalMemory;
-        long AvailablePhysicalMemory = (long)memInfo.AvailablePhysicalMemory;
-        long VirtualMemory = (long)memInfo.VirtualMemory;
-        long AvailableVirtualMemory = (long)memInfo.AvailableVirtualMemory;
-        int MemoryInUse = memInfo.MemoryInUse;
-
         VolumeData volumeData = GetVolumeData();
-        long RootTotal = volumeData.RootTotal;
-        long RootAvailable = volumeData.RootAvailable;
-        long UserTotal = volumeData.UserTotal;
-        long UserAvailable = volumeData.UserAvailable;
 
-        double Uptime = GetSystemUptimeHours();
-
-        string OsVersion = GetOsVersion();
         return new WorkSpaceStat
         {
-            ComputeTypeName = ComputeTypeName,
-            Username = Username,
-            ProcessorCount = ProcessorCount,
-            ProcessorInUse = ProcessorInUse,
-            PhysicalMemory = PhysicalMemory,
-            AvailablePhysicalMemory = AvailablePhysicalMemory,
-            VirtualMemory = VirtualMemory,
-            AvailableVirtualMemory = AvailableVirtualMemory,
-            MemoryInUse = MemoryInUse,
-            RootTotal = RootTotal,
-            RootAvailable = RootAvailable,
-            UserTotal = UserTotal,
-            UserAvailable = UserAvailable,
-            Uptime = Uptime,
-            OsVersion = OsVersion
+            ComputeTypeName = Environment.MachineName,
+            Username = Environment.UserDomainName + "\\" + Environment.UserName,
+            ProcessorCount = Environment.ProcessorCount,
+            ProcessorInUse = processorInUse,
+            PhysicalMemory = (long)memInfo.PhysicalMemory,
+            AvailablePhysicalMemory = (long)memInfo.AvailablePhysicalMemory,
+            VirtualMemory = (long)memInfo.VirtualMemory,
+            AvailableVirtualMemory = (long)memInfo.AvailableVirtualMemory,
+            MemoryInUse = memInfo.MemoryInUse,
+            RootTotal = volumeData.RootTotal,
+            RootAvailable = volumeData.RootAvailable,
+            UserTotal = volumeData.UserTotal,
+            UserAvailable = volumeData.UserAvailable,
+            Uptime = GetSystemUptimeHours(),
+            OsVersion = GetOsVersion()
         };
     }
 
@@ -353,16 +336,14 @@ class Program
         // Unsigned subtraction keeps the result right across the 49.7-day TickCount wrap: if
         // dwTime is 4294960000 and TickCount has wrapped to 5000, the difference is 12296 ms,
         // which is 0 minutes.
-        int idleMinutes = (int)(((uint)Environment.TickCount - lastInputInfo.dwTime) / 60000);
-        return idleMinutes;
+        return (int)(((uint)Environment.TickCount - lastInputInfo.dwTime) / 60000);
     }
 
     static double GetSystemUptimeHours()
     {
         // Rounded to whole hours; 90 minutes of uptime gives 2, because Math.Round rounds 1.5 to
         // the even number.
-        var hours = Math.Round(TimeSpan.FromMilliseconds(Environment.TickCount64).TotalHours);
-        return hours;
+        return Math.Round(TimeSpan.FromMilliseconds(Environment.TickCount64).TotalHours);
     }
 
     private static async Task LogActivityAsync(string activity)
