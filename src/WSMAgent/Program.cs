@@ -32,8 +32,8 @@ class Program
     static bool disconnectOnIdle = false;
     static async Task Main(string[] args)
     {
-        Console.CancelKeyPress += new ConsoleCancelEventHandler(OnExit);
-        AppDomain.CurrentDomain.ProcessExit += new EventHandler(OnExit);
+        Console.CancelKeyPress += OnExit;
+        AppDomain.CurrentDomain.ProcessExit += OnExit;
 
         var wind = GetConsoleWindow();
         // A missing Visible value counts as "true"; a value that is not "true" or "false" in any
